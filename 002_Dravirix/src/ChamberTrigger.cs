@@ -1020,7 +1020,7 @@ namespace Dravirix
             if (marker.Visual == null || marker.VisualPrimitive != primitive)
             {
                 DropVisual(marker);
-                marker.Visual = CreateVisual(marker.transform);
+                marker.Visual = CreateVisual(marker.transform, primitive);
                 marker.VisualPrimitive = marker.Visual == null ? -1 : primitive;
                 if (marker.Visual == null)
                 {
@@ -1103,7 +1103,7 @@ namespace Dravirix
             marker.VisualPrimitive = -1;
         }
 
-        private static GameObject CreateVisual(Transform parent)
+        private static GameObject CreateVisual(Transform parent, int primitive)
         {
             try
             {
@@ -1113,9 +1113,9 @@ namespace Dravirix
                     return null;
                 }
 
-                // A capsule primitive ships its own collider; it is disabled and removed so the
+                // A primitive ships its own collider; it is disabled and removed so the
                 // debug shape cannot touch anything.
-                GameObject visual = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+                GameObject visual = GameObject.CreatePrimitive((PrimitiveType)primitive);
                 visual.name = VisualName;
                 visual.layer = parent.gameObject.layer;
 
@@ -1139,7 +1139,7 @@ namespace Dravirix
             }
             catch (Exception ex)
             {
-                ReportProblem("Could not build the debug capsule", ex);
+                ReportProblem("Could not build the debug shape", ex);
                 return null;
             }
         }

@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using BepInEx;
+using Dravirix;
+using FistVR;
+using UnityEngine;
+
+// The start: the host's part. BepInEx's part puts each plugin on a GameObject of its own, so its
+// Awake runs, in a game-root folder of its own; the game's part loads a level, spawns what the
+// plugins work on, ticks frames and prints what the plugins made of it.
+static class Program
+{
+    static void Main()
+    {
+        Paths.GameRootPath = Path.Combine(AppContext.BaseDirectory, "game");
+        if (Directory.Exists(Paths.GameRootPath)) Directory.Delete(Paths.GameRootPath, true);
+        foreach (Type plugin in new[] { typeof(AddChamberTriggerToEveryGun) })
+        {
+            var loader = new GameObject("BepInEx " + plugin.Name);
+            UnityEngine.Object.DontDestroyOnLoad(loader);
+            loader.AddComponent(plugin);
+        }
+        SteamVR_LoadLevel.Begin("IndoorRange");
+        Chambers();
+    }
+
+    // A gun as the game spawns one: built inactive, then woken.
+    static T Spawn<T>(string itemId, Action<T> setup = null) where T : FVRPhysicalObject
+    {
+        var go = new GameObject(itemId + "(Clone)");
+        go.SetActive(false);
+        var gun = go.AddComponent<T>();
+        gun.ObjectWrapper = new FVRObject { ItemID = itemId };
+        go.AddComponent<BoxCollider>().size = new Vector3(0.05f, 0.15f, 0.4f);
+        setup?.Invoke(gun);
+        go.SetActive(true);
+        return gun;
+    }
+
+    static FVRFireArmChamber Chamber(FVRFireArm gun, bool ownTrigger = false)
+    {
+        var go = new GameObject("Chamber");
+        go.transform.SetParent(gun.transform, false);
+        if (ownTrigger) go.AddComponent<BoxCollider>().isTrigger = true;
+        var chamber = go.AddComponent<FVRFireArmChamber>();
+        chamber.Firearm = gun;
+        return chamber;
+    }
+
+    static void Chambers()
+    {
+        FVRFireArmChamber glock = null, m1911 = null, akm = null;
+        Spawn<FVRFireArm>("Glock17", g => glock = Chamber(g));
+        Spawn<FVRFireArm>("M1911", g => m1911 = Chamber(g, true));
+        Spawn<ClosedBoltWeapon>("AKM", g =>
+        {
+            akm = g.Chamber = Chamber(g);
+            var bolt = g.gameObject.AddComponent<ClosedBolt>();
+            bolt.Weapon = g;
+            bolt.CurPos = ClosedBolt.BoltPos.Rear;
+        });
+        var sten = Spawn<FVRFireArm>("Sten").gameObject.AddComponent<OpenBoltReceiverBolt>();
+        sten.IsBoltLockbackRequiredForChamberAccessibility = true;
+        var round = new GameObject("Round 4.6x30mm").AddComponent<FVRFireArmRound>();
+        var roundCollider = round.gameObject.AddComponent<CapsuleCollider>();
+        round.transform.position = glock.transform.position + new Vector3(0f, 0.05f, 0f);
+        new GameObject("Hand").AddComponent<FVRViveHand>().Grab(round);
+        EngineLoop.Run(3f);
+
+        var capsule = glock.GetComponent<CapsuleCollider>();
+        Console.WriteLine("== 002 chamber triggers");
+        Console.WriteLine("Glock17 chamber: trigger centre " + capsule.center + ", radius " + capsule.radius + ", height " + capsule.height
+            + ", axis " + capsule.direction + ", tag " + glock.gameObject.tag + ", IsManuallyChamberable " + glock.IsManuallyChamberable);
+        Console.WriteLine("M1911 chamber with its own trigger: left alone " + (m1911.GetComponent<ChamberTriggerMarker>() == null)
+            + ", size " + m1911.GetComponent<BoxCollider>().size + ", IsManuallyChamberable " + m1911.IsManuallyChamberable);
+        Console.WriteLine("AKM, bolt pulled back: chamber IsAccessible " + akm.IsAccessible);
+        Console.WriteLine("Sten open bolt: IsBoltLockbackRequiredForChamberAccessibility " + sten.IsBoltLockbackRequiredForChamberAccessibility);
+        Console.WriteLine("Held round by the Glock: hand feeding " + round.isManuallyChamberable + ", passes through the Glock's frame "
+            + Physics.GetIgnoreCollision(roundCollider, glock.Firearm.GetComponent<BoxCollider>()));
+    }
+}
