@@ -14,7 +14,7 @@ static class Program
     {
         Paths.GameRootPath = Path.Combine(AppContext.BaseDirectory, "game");
         if (Directory.Exists(Paths.GameRootPath)) Directory.Delete(Paths.GameRootPath, true);
-        foreach (Type plugin in new[] { typeof(AddChamberTriggerToEveryGun) })
+        foreach (Type plugin in new[] { typeof(AddChamberTriggerToEveryGun), typeof(ReloadTriggerWellEnlarger) })
         {
             var loader = new GameObject("BepInEx " + plugin.Name);
             UnityEngine.Object.DontDestroyOnLoad(loader);
@@ -22,6 +22,7 @@ static class Program
         }
         SteamVR_LoadLevel.Begin("IndoorRange");
         Chambers();
+        Wells();
     }
 
     // A gun as the game spawns one: built inactive, then woken.
@@ -77,5 +78,29 @@ static class Program
         Console.WriteLine("Sten open bolt: IsBoltLockbackRequiredForChamberAccessibility " + sten.IsBoltLockbackRequiredForChamberAccessibility);
         Console.WriteLine("Held round by the Glock: hand feeding " + round.isManuallyChamberable + ", passes through the Glock's frame "
             + Physics.GetIgnoreCollision(roundCollider, glock.Firearm.GetComponent<BoxCollider>()));
+    }
+
+    static void Wells()
+    {
+        BoxCollider box = null;
+        CapsuleCollider capsule = null;
+        Spawn<FVRFireArm>("MP5", g => box = Well<BoxCollider>(g));
+        Spawn<FVRFireArmAttachment>("M203", a => capsule = Well<CapsuleCollider>(a));
+        EngineLoop.Run(1f);
+        Console.WriteLine("== 003 reload wells");
+        WellColliderState boxWas = box.GetComponent<WellScaleMarker>().States[0], capsuleWas = capsule.GetComponent<WellScaleMarker>().States[0];
+        Console.WriteLine("MP5 box well: size " + boxWas.OriginalSize + " -> " + box.size);
+        Console.WriteLine("M203 capsule well: radius " + capsuleWas.OriginalRadius + ", height " + capsuleWas.OriginalHeight
+            + " -> radius " + capsule.radius + ", height " + capsule.height);
+    }
+
+    static T Well<T>(Component owner) where T : Collider
+    {
+        var go = new GameObject("MagWell");
+        go.transform.SetParent(owner.transform, false);
+        go.AddComponent<FVRFireArmReloadTriggerWell>();
+        var collider = go.AddComponent<T>();
+        collider.isTrigger = true;
+        return collider;
     }
 }

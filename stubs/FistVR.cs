@@ -66,6 +66,15 @@ namespace FistVR
         public void Awake() { }
     }
 
+    public class FVRFireArmAttachment : FVRPhysicalObject
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Awake() { }
+    }
+
+    // The zone a magazine or round is let go into to load it; its colliders are on its object.
+    public class FVRFireArmReloadTriggerWell : MonoBehaviour { }
+
     public class FVRFireArmMagazine : FVRPhysicalObject
     {
         public FireArmRoundType RoundType;

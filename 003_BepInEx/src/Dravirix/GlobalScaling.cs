@@ -14,7 +14,7 @@ using UnityEngine.SceneManagement;
 
 namespace Dravirix
 {
-    [BepInPlugin(Id, "ReloadTriggerWellEnlarger", Version)]
+    [BepInPlugin(Id, "ReloadTriggerWellEnlarger", "1.1.0")]
     [BepInProcess("h3vr.exe")]
     public class ReloadTriggerWellEnlarger : BaseUnityPlugin
     {

@@ -5,6 +5,7 @@ using BepInEx.Preloader.Core.Patching;
 using FistVR;
 using HarmonyLib;
 using Newtonsoft.Json;
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
@@ -137,6 +138,222 @@ namespace Dravirix
             scale.y = Mathf.Max(Mathf.Abs(scale.y), 0.001f);
             scale.z = Mathf.Max(Mathf.Abs(scale.z), 0.001f);
             return scale;
+        }
+    }
+
+    // Sizes every reload well's trigger colliders from what the game shipped: the .cfg multipliers,
+    // with the gun's JSON entry on top. A change of setting rewrites each well from its originals.
+    internal static class WellScaler
+    {
+        private const string VisualName = "Dravirix_ReloadWellVisual";
+        private static readonly HashSet<string> SeenKeys = new HashSet<string>();
+        private static Material _debugMaterial;
+        private static int _problemCount;
+
+        // Every well under the root, inactive ones too.
+        internal static void ProcessRoot(GameObject root, string source)
+        {
+            if (root == null) return;
+            var wells = root.GetComponentsInChildren<FVRFireArmReloadTriggerWell>(true);
+            if (wells.Length == 0 && ReloadTriggerWellEnlarger.Cfg.Verbose)
+            {
+                ReloadTriggerWellEnlarger.LogInfo(source + ": " + root.name + " holds no reload well.");
+            }
+            for (int i = 0; i < wells.Length; i++)
+            {
+                Process(wells[i]);
+            }
+        }
+
+        // Every well in a loaded scene.
+        internal static void ApplyToAllWells()
+        {
+            try
+            {
+                var wells = Resources.FindObjectsOfTypeAll<FVRFireArmReloadTriggerWell>();
+                for (int i = 0; i < wells.Length; i++)
+                {
+                    if (wells[i] != null && wells[i].gameObject.scene.IsValid()) Process(wells[i]);
+                }
+            }
+            catch (Exception e)
+            {
+                ReportProblem("Updating every reload well failed", e);
+            }
+        }
+
+        private static void Process(FVRFireArmReloadTriggerWell well)
+        {
+            var cfg = ReloadTriggerWellEnlarger.Cfg;
+            string key = WeaponKey(well);
+            if (cfg.Verbose && !string.IsNullOrEmpty(key) && SeenKeys.Add(key))
+            {
+                ReloadTriggerWellEnlarger.LogInfo("weapon key seen: " + key);
+            }
+
+            bool managed = cfg.Enabled;
+            float x = cfg.ScaleX, y = cfg.ScaleY, z = cfg.ScaleZ;
+            ReloadTriggerWellEnlarger.WeaponSettings entry;
+            if (!string.IsNullOrEmpty(key) && ReloadTriggerWellEnlarger.WeaponOverrides.TryGetValue(key, out entry))
+            {
+                if (entry.Enabled == false) managed = false;
+                if (entry.ScaleXMultiplyAmount.HasValue) x = ReloadTriggerWellEnlarger.Safe(entry.ScaleXMultiplyAmount.Value, x);
+                if (entry.ScaleYMultiplyAmount.HasValue) y = ReloadTriggerWellEnlarger.Safe(entry.ScaleYMultiplyAmount.Value, y);
+                if (entry.ScaleZMultiplyAmount.HasValue) z = ReloadTriggerWellEnlarger.Safe(entry.ScaleZMultiplyAmount.Value, z);
+            }
+
+            var marker = well.GetComponent<WellScaleMarker>();
+            if (marker == null) marker = well.gameObject.AddComponent<WellScaleMarker>();
+            var colliders = well.GetComponents<Collider>();
+            for (int i = 0; i < colliders.Length; i++)
+            {
+                if (!marker.Knows(colliders[i])) marker.States.Add(Remember(colliders[i]));
+            }
+
+            // An unmanaged well that was taken over is written back at scale 1, its originals.
+            if (managed || marker.Managed)
+            {
+                for (int i = 0; i < marker.States.Count; i++)
+                {
+                    if (managed) Resize(marker.States[i], x, y, z);
+                    else Resize(marker.States[i], 1f, 1f, 1f);
+                }
+            }
+            marker.Managed = managed;
+            SyncVisual(marker, cfg.ShowTriggerColliders && (managed || cfg.ShowUnmanagedWells), cfg.DebugAlpha);
+        }
+
+        // The ItemID of the nearest physical object above the well.
+        private static string WeaponKey(FVRFireArmReloadTriggerWell well)
+        {
+            var owner = well.GetComponentInParent<FVRPhysicalObject>();
+            if (owner == null || owner.ObjectWrapper == null) return null;
+            return owner.ObjectWrapper.ItemID;
+        }
+
+        private static WellColliderState Remember(Collider collider)
+        {
+            var state = new WellColliderState { Col = collider };
+            var box = collider as BoxCollider;
+            var capsule = collider as CapsuleCollider;
+            var sphere = collider as SphereCollider;
+            if (box != null)
+            {
+                state.IsBox = true;
+                state.OriginalSize = box.size;
+            }
+            else if (capsule != null)
+            {
+                state.IsCapsule = true;
+                state.OriginalRadius = capsule.radius;
+                state.OriginalHeight = capsule.height;
+            }
+            else if (sphere != null)
+            {
+                state.IsSphere = true;
+                state.OriginalRadius = sphere.radius;
+            }
+            return state;
+        }
+
+        // Writes the originals times the multipliers, only where a value differs. A capsule's height
+        // takes the multiplier of its own axis and its radius the mean of the other two, as
+        // WellDebugVisual measures it; a sphere takes the largest.
+        private static void Resize(WellColliderState state, float x, float y, float z)
+        {
+            var col = state.Col;
+            if (col == null) return;
+            string before = null, after = null;
+            if (state.IsBox)
+            {
+                var box = (BoxCollider)col;
+                var size = new Vector3(state.OriginalSize.x * x, state.OriginalSize.y * y, state.OriginalSize.z * z);
+                if (box.size == size) return;
+                before = "size " + box.size;
+                box.size = size;
+                after = "size " + size;
+            }
+            else if (state.IsCapsule)
+            {
+                var capsule = (CapsuleCollider)col;
+                float along = capsule.direction == 0 ? x : capsule.direction == 1 ? y : z;
+                float radius = state.OriginalRadius * (x + y + z - along) * 0.5f;
+                float height = state.OriginalHeight * along;
+                if (capsule.radius == radius && capsule.height == height) return;
+                before = "radius " + capsule.radius + " height " + capsule.height;
+                capsule.radius = radius;
+                capsule.height = height;
+                after = "radius " + radius + " height " + height;
+            }
+            else if (state.IsSphere)
+            {
+                var sphere = (SphereCollider)col;
+                float radius = state.OriginalRadius * Mathf.Max(x, Mathf.Max(y, z));
+                if (sphere.radius == radius) return;
+                before = "radius " + sphere.radius;
+                sphere.radius = radius;
+                after = "radius " + radius;
+            }
+            if (before != null && ReloadTriggerWellEnlarger.Cfg.Verbose)
+            {
+                ReloadTriggerWellEnlarger.LogInfo("reload well " + col.transform.root.name + "/" + col.name + ": " + before + " -> " + after);
+            }
+        }
+
+        // One shape a well, at the scene's root so it is drawn while the gun has its well switched off.
+        private static void SyncVisual(WellScaleMarker marker, bool show, float alpha)
+        {
+            Collider target = show ? marker.Primary() : null;
+            Material material = target != null ? DebugMaterial(alpha) : null;
+            if (material == null)
+            {
+                if (marker.Visual != null) UnityEngine.Object.Destroy(marker.Visual);
+                marker.Visual = null;
+                marker.VisualPrimitive = -1;
+                return;
+            }
+
+            int primitive = target is SphereCollider ? (int)PrimitiveType.Sphere
+                : target is CapsuleCollider ? (int)PrimitiveType.Capsule : (int)PrimitiveType.Cube;
+            if (marker.Visual == null || marker.VisualPrimitive != primitive)
+            {
+                if (marker.Visual != null) UnityEngine.Object.Destroy(marker.Visual);
+                var visual = GameObject.CreatePrimitive((PrimitiveType)primitive);
+                visual.name = VisualName;
+                UnityEngine.Object.Destroy(visual.GetComponent<Collider>());
+                var rendering = visual.GetComponent<MeshRenderer>();
+                rendering.sharedMaterial = material;
+                rendering.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                rendering.receiveShadows = false;
+                marker.Visual = visual;
+                marker.VisualPrimitive = primitive;
+            }
+            var follower = marker.Visual.GetComponent<WellDebugVisual>();
+            if (follower == null) follower = marker.Visual.AddComponent<WellDebugVisual>();
+            follower.Target = target;
+        }
+
+        private static Material DebugMaterial(float alpha)
+        {
+            if (_debugMaterial == null)
+            {
+                Shader shader = Shader.Find("Legacy Shaders/Transparent/Diffuse");
+                if (shader == null) shader = Shader.Find("Sprites/Default");
+                if (shader == null) return null;
+                _debugMaterial = new Material(shader);
+                _debugMaterial.name = "Dravirix_ReloadWellDebug";
+                _debugMaterial.renderQueue = 3000;
+            }
+            _debugMaterial.color = new Color(1f, 0.55f, 0.1f, alpha);
+            return _debugMaterial;
+        }
+
+        // A few lines are enough to show a cause; every problem here is per-object.
+        internal static void ReportProblem(string message, Exception ex)
+        {
+            if (_problemCount >= 5) return;
+            _problemCount++;
+            if (ReloadTriggerWellEnlarger.Logger != null) ReloadTriggerWellEnlarger.Logger.LogWarning(message + ": " + ex);
         }
     }
 }
