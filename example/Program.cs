@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using BepInEx;
 using Dravirix;
+using Dravirix.MugelloRace;
 using FistVR;
+using Sodalite.Api;
 using UnityEngine;
 
 // The start: the host's part. BepInEx's part puts each plugin on a GameObject of its own, so its
@@ -14,7 +16,7 @@ static class Program
     {
         Paths.GameRootPath = Path.Combine(AppContext.BaseDirectory, "game");
         if (Directory.Exists(Paths.GameRootPath)) Directory.Delete(Paths.GameRootPath, true);
-        foreach (Type plugin in new[] { typeof(AddChamberTriggerToEveryGun), typeof(ReloadTriggerWellEnlarger) })
+        foreach (Type plugin in new[] { typeof(AddChamberTriggerToEveryGun), typeof(ReloadTriggerWellEnlarger), typeof(MugelloRacePlugin) })
         {
             var loader = new GameObject("BepInEx " + plugin.Name);
             UnityEngine.Object.DontDestroyOnLoad(loader);
@@ -23,6 +25,7 @@ static class Program
         SteamVR_LoadLevel.Begin("IndoorRange");
         Chambers();
         Wells();
+        Race();
     }
 
     // A gun as the game spawns one: built inactive, then woken.
@@ -38,14 +41,27 @@ static class Program
         return gun;
     }
 
+    static GameObject Child(Component parent, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
     static FVRFireArmChamber Chamber(FVRFireArm gun, bool ownTrigger = false)
     {
-        var go = new GameObject("Chamber");
-        go.transform.SetParent(gun.transform, false);
+        var go = Child(gun, "Chamber");
         if (ownTrigger) go.AddComponent<BoxCollider>().isTrigger = true;
         var chamber = go.AddComponent<FVRFireArmChamber>();
         chamber.Firearm = gun;
         return chamber;
+    }
+
+    static T Well<T>(Component owner) where T : Collider
+    {
+        var go = Child(owner, "MagWell");
+        go.AddComponent<FVRFireArmReloadTriggerWell>();
+        return go.AddComponent<T>();
     }
 
     static void Chambers()
@@ -53,13 +69,9 @@ static class Program
         FVRFireArmChamber glock = null, m1911 = null, akm = null;
         Spawn<FVRFireArm>("Glock17", g => glock = Chamber(g));
         Spawn<FVRFireArm>("M1911", g => m1911 = Chamber(g, true));
-        Spawn<ClosedBoltWeapon>("AKM", g =>
-        {
-            akm = g.Chamber = Chamber(g);
-            var bolt = g.gameObject.AddComponent<ClosedBolt>();
-            bolt.Weapon = g;
-            bolt.CurPos = ClosedBolt.BoltPos.Rear;
-        });
+        var bolt = Spawn<ClosedBoltWeapon>("AKM", g => akm = g.Chamber = Chamber(g)).gameObject.AddComponent<ClosedBolt>();
+        bolt.Weapon = (ClosedBoltWeapon)akm.Firearm;
+        bolt.CurPos = ClosedBolt.BoltPos.Rear;
         var sten = Spawn<FVRFireArm>("Sten").gameObject.AddComponent<OpenBoltReceiverBolt>();
         sten.IsBoltLockbackRequiredForChamberAccessibility = true;
         var round = new GameObject("Round 4.6x30mm").AddComponent<FVRFireArmRound>();
@@ -72,8 +84,7 @@ static class Program
         Console.WriteLine("== 002 chamber triggers");
         Console.WriteLine("Glock17 chamber: trigger centre " + capsule.center + ", radius " + capsule.radius + ", height " + capsule.height
             + ", axis " + capsule.direction + ", tag " + glock.gameObject.tag + ", IsManuallyChamberable " + glock.IsManuallyChamberable);
-        Console.WriteLine("M1911 chamber with its own trigger: left alone " + (m1911.GetComponent<ChamberTriggerMarker>() == null)
-            + ", size " + m1911.GetComponent<BoxCollider>().size + ", IsManuallyChamberable " + m1911.IsManuallyChamberable);
+        Console.WriteLine("M1911 chamber with its own trigger: left alone " + (m1911.GetComponent<ChamberTriggerMarker>() == null) + ", IsManuallyChamberable " + m1911.IsManuallyChamberable);
         Console.WriteLine("AKM, bolt pulled back: chamber IsAccessible " + akm.IsAccessible);
         Console.WriteLine("Sten open bolt: IsBoltLockbackRequiredForChamberAccessibility " + sten.IsBoltLockbackRequiredForChamberAccessibility);
         Console.WriteLine("Held round by the Glock: hand feeding " + round.isManuallyChamberable + ", passes through the Glock's frame "
@@ -94,13 +105,35 @@ static class Program
             + " -> radius " + capsule.radius + ", height " + capsule.height);
     }
 
-    static T Well<T>(Component owner) where T : Collider
+    static void Race()
     {
-        var go = new GameObject("MagWell");
-        go.transform.SetParent(owner.transform, false);
-        go.AddComponent<FVRFireArmReloadTriggerWell>();
-        var collider = go.AddComponent<T>();
-        collider.isTrigger = true;
-        return collider;
+        SteamVR_LoadLevel.Begin("MugelloRace");
+        new GameObject("MR_GATE_START");
+        new GameObject("MR_GATE_1").transform.position = new Vector3(0f, 0f, 400f);
+        new GameObject("MR_GATE_2").transform.position = new Vector3(0f, 0f, 800f);
+        var board = new GameObject("MR_BOARD_TEXT").AddComponent<TextMesh>();
+        board.font = new Font("LED");
+        GameObject.CreatePrimitive(PrimitiveType.Quad).name = "MR_BOARD_BACK";
+        var body = GM.CurrentPlayerBody = new GameObject("Player").AddComponent<FVRPlayerBody>();
+        body.Head = Child(body, "Head").transform;
+        new GameObject("Wrist menu").AddComponent<FVRWristMenu2>();
+        EngineLoop.Run(0.5f);
+
+        // Two laps along the straight, at 20 and then 25 m/s, each back round to behind the start.
+        for (int pass = 0; pass < 3; pass++)
+            for (float z = -10f; z <= (pass < 2 ? 810f : 10f); z += (pass == 0 ? 20f : 25f) / 60f)
+            {
+                body.Head.position = new Vector3(0f, 1.5f, z);
+                EngineLoop.Tick();
+            }
+        WristMenuAPI.CustomButtonsSection.Buttons.Find(b => b.Text == "Leaderboard").Click();
+        EngineLoop.Run(0.1f);
+
+        string file = Path.Combine(MugelloRacePlugin.DataDir, "leaderboard.txt");
+        Console.WriteLine("== 001 race leaderboard");
+        Console.WriteLine("MR_BOARD_TEXT:\n" + board.text);
+        Console.WriteLine("Head board after the wrist menu's Leaderboard button: shown " + HeadBoard.Instance.Visible
+            + ", " + Vector3.Distance(body.Head.position, HeadBoard.Instance.transform.position).ToString("0.00") + " m from the head");
+        Console.WriteLine(file + ":\n" + File.ReadAllText(file).TrimEnd());
     }
 }

@@ -21,19 +21,16 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -41,14 +38,7 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -263,9 +253,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string _sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { _sourceName = sourceName; }
 
         public void LogInfo(object data) { Write("Info", data); }
         public void LogMessage(object data) { Write("Message", data); }
@@ -274,7 +264,7 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+            Console.WriteLine("[" + level.PadRight(7) + ":" + _sourceName + "] " + data);
         }
     }
 }

@@ -66,6 +66,34 @@ namespace FistVR
         public void Awake() { }
     }
 
+    // The player: their body, and the head the camera rides on.
+    public static class GM
+    {
+        public static FVRPlayerBody CurrentPlayerBody;
+    }
+
+    public class FVRPlayerBody : MonoBehaviour
+    {
+        public Transform Head;
+    }
+
+    public class FVRWristMenu2 : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Awake() { }
+    }
+
+    // Sound: nothing plays here, so a sound is logged.
+    public static class SM
+    {
+        public enum GlobalUISound { Boop, Beep }
+
+        public static void PlayGlobalUISound(GlobalUISound sound, Vector3 position)
+        {
+            Debug.Log("UI sound " + sound + " at " + position);
+        }
+    }
+
     public class FVRFireArmAttachment : FVRPhysicalObject
     {
         [MethodImpl(MethodImplOptions.NoInlining)]

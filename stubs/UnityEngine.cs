@@ -42,7 +42,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && destroyed; }
         public override int GetHashCode() { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this); }
-        public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
         public static void Destroy(Object obj)
         {
@@ -111,10 +110,8 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-        public GameObject gameObject { get { return this; } }
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool activeSelf { get { return _active; } }
         public bool activeInHierarchy { get { return _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
         public Scene scene { get { return new Scene(transform.root.gameObject.sceneHandle); } }
 
@@ -156,8 +153,6 @@ namespace UnityEngine
             }
             return default(T);
         }
-
-        public T GetComponentInChildren<T>() { return GetComponentsInChildren<T>(false).FirstOrDefault(); }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -212,7 +207,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
         public T GetComponentInParent<T>() { return gameObject.GetComponentInParent<T>(); }
-        public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
 
         internal void Attach(GameObject owner)
@@ -251,6 +245,11 @@ namespace UnityEngine
             if (!co.done) EngineLoop.coroutines.Add(co);
             return co;
         }
+
+        public void StopAllCoroutines()
+        {
+            foreach (Coroutine co in EngineLoop.coroutines) if (co.owner == this) co.done = true;
+        }
     }
 
     public sealed class Coroutine
@@ -283,9 +282,8 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Transform parent { get { return _parent; } set { SetParent(value, true); } }
+        public Transform parent { get { return _parent; } }
         public Transform root { get { return _parent == null ? this : _parent.root; } }
-        public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
 
         public Vector3 position
@@ -319,8 +317,6 @@ namespace UnityEngine
         }
 
         private static float Divide(float a, float b) { return b == 0f ? 0f : a / b; }
-
-        public void SetParent(Transform parent) { SetParent(parent, true); }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -573,7 +569,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
@@ -652,14 +647,11 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Debug
     {
         public static void Log(object message) { Console.WriteLine("[Unity] " + message); }
-        public static void LogWarning(object message) { Console.WriteLine("[Unity warning] " + message); }
         public static void LogError(object message) { Console.WriteLine("[Unity error] " + message); }
     }
 
@@ -668,7 +660,6 @@ namespace UnityEngine
         public static float Abs(float f) { return Math.Abs(f); }
         public static float Sqrt(float f) { return (float)Math.Sqrt(f); }
         public static float Max(float a, float b) { return Math.Max(a, b); }
-        public static float Min(float a, float b) { return Math.Min(a, b); }
         public static float Clamp(float value, float min, float max) { return value < min ? min : value > max ? max : value; }
     }
 
@@ -832,15 +823,13 @@ namespace UnityEngine
 
         public static void Tick(float deltaTime = 1f / 60f)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.frameCount++;
             Behaviour[] live = Object.Live.OfType<Behaviour>().ToArray();
             foreach (Behaviour b in live) if (Runs(b)) Send(b, "Update");
             foreach (Coroutine co in coroutines.ToArray())
             {
-                if (co.owner == null) co.done = true;
+                if (co.done || co.owner == null) co.done = true;
                 else if (co.owner.gameObject.activeInHierarchy && Time.time >= co.resumeAt) Step(co);
             }
             coroutines.RemoveAll(c => c.done);

@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using BepInEx;
 using FistVR;
+using H3MP;
+using H3MP.Networking;
 using HarmonyLib;
+using Sodalite.Api;
 using UnityEngine;
 using Xunit;
 
@@ -33,6 +36,15 @@ namespace Tests
             new Harmony("tests.reset").UnpatchAll();
             EngineLoop.Reset();
             AM.STypeList.Clear();
+            GM.CurrentPlayerBody = null;
+            Mod.managerObject = null;
+            Mod.registeredCustomPacketIDs.Clear();
+            Array.Clear(Mod.customPacketHandlers);
+            ThreadManager.host = false;
+            GameManager.ID = 0;
+            ClientSend.sent.Clear();
+            ServerSend.sent.Clear();
+            WristMenuAPI.CustomButtonsSection.Buttons.Clear();
             Paths.GameRootPath = Path.Combine(Path.GetTempPath(), "dravirix-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Paths.ConfigPath);
             _log = new StringWriter();

@@ -196,6 +196,8 @@ namespace Dravirix.MugelloRace
             // restart; a director already running is not stopped.
             if (!CfgEnabled.Value) return;
             _pendingScene = scene.name;
+            // A wait still polling for the previous scene would start the race with that scene's profile.
+            StopAllCoroutines();
             StartCoroutine(AttachWhenReady());
         }
 
