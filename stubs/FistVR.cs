@@ -10,7 +10,7 @@ using UnityEngine.SceneManagement;
 
 namespace FistVR
 {
-    public enum FireArmRoundType { None = 0, Round9x19 = 1, Round45ACP = 2, Round556x45 = 3, Round58x42 = 4, Round46x30 = 5, Round57x28 = 6 }
+    public enum FireArmRoundType { None = 0, Round9x19 = 1, Round556x45 = 2, Round58x42 = 3, Round46x30 = 4, Round57x28 = 5 }
 
     // The ammo system: the round types the game knows, filled by the level's loading.
     public static class AM
@@ -86,7 +86,7 @@ namespace FistVR
     // Sound: nothing plays here, so a sound is logged.
     public static class SM
     {
-        public enum GlobalUISound { Boop, Beep }
+        public enum GlobalUISound { Boop }
 
         public static void PlayGlobalUISound(GlobalUISound sound, Vector3 position)
         {
@@ -135,7 +135,7 @@ namespace FistVR
     // The bolt's travel is the host's: it sets CurPos.
     public class ClosedBolt : MonoBehaviour
     {
-        public enum BoltPos { Forward, Middle, Rear }
+        public enum BoltPos { Forward, Rear }
 
         public ClosedBoltWeapon Weapon;
         public BoltPos CurPos;
@@ -159,7 +159,7 @@ namespace FistVR
 
     public class AttachableClosedBolt : MonoBehaviour
     {
-        public enum BoltPos { Forward, Middle, Rear }
+        public enum BoltPos { Forward, Rear }
 
         public AttachableClosedBoltWeapon Weapon;
         public BoltPos CurPos;

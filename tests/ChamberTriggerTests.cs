@@ -197,7 +197,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A_held_round_is_hand_fed_and_passes_through_the_gun_only_while_near_and_held()
+        public void A_held_round_is_hand_fed_and_passes_through_the_gun_only_while_within_range_and_held()
         {
             Boot();
             var chamber = Gun<FVRFireArm>("MP7", "MP7A1");
@@ -206,11 +206,11 @@ namespace Tests
             Assert.True(round.isManuallyChamberable);
             Assert.True(Physics.GetIgnoreCollision(collider, frame));
 
-            round.transform.position += new Vector3(0f, 1f, 0f);
+            AddChamberTriggerToEveryGun.HeldRoundPassRange.Value = 0.03f;
             EngineLoop.Tick();
             Assert.False(Physics.GetIgnoreCollision(collider, frame));
 
-            round.transform.position -= new Vector3(0f, 1f, 0f);
+            AddChamberTriggerToEveryGun.HeldRoundPassRange.Value = 0.15f;
             EngineLoop.Tick();
             Assert.True(Physics.GetIgnoreCollision(collider, frame));
             hand.Release();
@@ -219,16 +219,6 @@ namespace Tests
 
             AddChamberTriggerToEveryGun.HandFeedAnyRound.Value = false;
             Assert.False(round.isManuallyChamberable);
-        }
-
-        [Fact]
-        public void A_held_round_outside_HeldRoundPassRange_still_collides()
-        {
-            Boot();
-            AddChamberTriggerToEveryGun.HeldRoundPassRange.Value = 0.05f;
-            var chamber = Gun<FVRFireArm>("MP7", "MP7A1");
-            var (_, collider, _) = HeldRoundAbove(chamber, 0.1f);
-            Assert.False(Physics.GetIgnoreCollision(collider, chamber.Firearm.GetComponent<BoxCollider>()));
         }
 
         [Fact]
