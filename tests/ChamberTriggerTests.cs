@@ -92,20 +92,24 @@ namespace Tests
             Assert.Null(chamber.GetComponent<ChamberTriggerMarker>());
             Assert.False(chamber.IsManuallyChamberable);
 
-            AddChamberTriggerToEveryGun.IncludeVanillaColliders.Value = true;
-            EngineLoop.Tick();
-            Assert.Equal(new Vector3(0.022f, 0.022f, 0.13f), box.size);
-            Assert.Equal(new Vector3(0f, 0f, -0.03f), box.center);
-            Assert.True(chamber.IsManuallyChamberable);
-            Assert.Equal("FVRFireArmChamber", chamber.gameObject.tag);
+            // Every on/off cycle as the first one.
+            for (int cycle = 0; cycle < 2; cycle++)
+            {
+                AddChamberTriggerToEveryGun.IncludeVanillaColliders.Value = true;
+                EngineLoop.Tick();
+                Assert.Equal(new Vector3(0.022f, 0.022f, 0.13f), box.size);
+                Assert.Equal(new Vector3(0f, 0f, -0.03f), box.center);
+                Assert.True(chamber.IsManuallyChamberable);
+                Assert.Equal("FVRFireArmChamber", chamber.gameObject.tag);
 
-            AddChamberTriggerToEveryGun.IncludeVanillaColliders.Value = false;
-            EngineLoop.Tick();
-            Assert.Equal(new Vector3(0.02f, 0.02f, 0.08f), box.size);
-            Assert.Equal(new Vector3(0f, 0.01f, 0f), box.center);
-            Assert.True(box.isTrigger && box.enabled);
-            Assert.False(chamber.IsManuallyChamberable);
-            Assert.Equal("Untagged", chamber.gameObject.tag);
+                AddChamberTriggerToEveryGun.IncludeVanillaColliders.Value = false;
+                EngineLoop.Tick();
+                Assert.Equal(new Vector3(0.02f, 0.02f, 0.08f), box.size);
+                Assert.Equal(new Vector3(0f, 0.01f, 0f), box.center);
+                Assert.True(box.isTrigger && box.enabled);
+                Assert.False(chamber.IsManuallyChamberable);
+                Assert.Equal("Untagged", chamber.gameObject.tag);
+            }
         }
 
         [Fact]
@@ -123,6 +127,12 @@ namespace Tests
             Assert.False(chamber.GetComponent<ChamberTriggerMarker>().Managed);
             Assert.False(chamber.IsManuallyChamberable);
             Assert.Equal("Untagged", chamber.gameObject.tag);
+
+            Host.EditConfig(Cfg, "Enabled", "true");
+            EngineLoop.Run(1.1f);
+            Assert.True(chamber.GetComponent<CapsuleCollider>().enabled);
+            Assert.True(chamber.IsManuallyChamberable);
+            Assert.Equal("FVRFireArmChamber", chamber.gameObject.tag);
         }
 
         [Fact]
@@ -145,6 +155,12 @@ namespace Tests
 
             var later = Gun<FVRFireArm>("Pistol", "GunA");
             Assert.Equal(0.03f, later.GetComponent<CapsuleCollider>().radius);
+
+            // A JSON saved in the same second as a config change made in game.
+            AddChamberTriggerToEveryGun.CenterY.Value = 0.01f;
+            File.WriteAllText(Path.Combine(Host.ConfigDir, Json), "{\"WeaponOverrides\":{\"GunA\":{\"Radius\":0.04}}}");
+            EngineLoop.Run(1.1f);
+            Assert.Equal(0.04f, byId.GetComponent<CapsuleCollider>().radius);
         }
 
         [Fact]

@@ -400,6 +400,7 @@ namespace Dravirix
             ReloadConfigSnapshot();
             RememberConfigFileStamp();
             WeaponOverrides.Reload();
+            _applyPending = true;
         }
 
         // Remembers the stamp of the file the last load came from, so the once-per-second watcher below

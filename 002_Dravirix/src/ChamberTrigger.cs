@@ -233,6 +233,8 @@ namespace Dravirix
             {
                 marker.Managed = true;
                 marker.Driver.enabled = true;
+                TagAsChamber(chamber.gameObject);
+                chamber.IsManuallyChamberable = true;
                 return true;
             }
 
@@ -452,6 +454,7 @@ namespace Dravirix
                     }
 
                     marker.Adopted = false;
+                    marker.Driver = null;
                 }
                 else
                 {
