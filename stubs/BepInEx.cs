@@ -1,7 +1,8 @@
 // Stand-in for the BepInEx plugin loader (BepInEx, BepInEx.Configuration, BepInEx.Logging): the
 // plugin base class, its attributes, the config file and the log. The host's part does the loader's
 // own work: it sets Paths.GameRootPath and puts each plugin class on a GameObject. A config file is
-// read when its first key is bound, written out whenever a key is bound or set, and Reload()
+// read when it is made (an absent file reads as empty), a key takes its value from that read or the
+// last Reload() when bound, the file is written out whenever a key is bound or set, and Reload()
 // re-reads it, raising SettingChanged for every value that changed.
 using System;
 using System.Collections.Generic;
@@ -162,6 +163,7 @@ namespace BepInEx.Configuration
         public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = configPath;
+            _onDisk = Read();
         }
 
         public string ConfigFilePath { get; }
@@ -177,7 +179,6 @@ namespace BepInEx.Configuration
             {
                 if (e.section == section && e.key == key) return (ConfigEntry<T>)e;
             }
-            if (_onDisk == null) _onDisk = Read();
             var entry = new ConfigEntry<T> { file = this, section = section, key = key, description = configDescription, defaultValue = defaultValue };
             _reading = true;
             entry.Value = defaultValue;

@@ -78,9 +78,12 @@ namespace Tests
             File.WriteAllText(legacyBoard, "Old\t90.000\t1\n");
             try
             {
-                Boot(() => File.WriteAllText(Path.Combine(Host.ConfigDir, "Dravirix.MugelloRace.cfg"), "[Race]\nPlayerName = Veteran\n"));
+                Boot(() => File.WriteAllText(Path.Combine(Host.ConfigDir, "Dravirix.MugelloRace.cfg"),
+                    "[Leaderboard]\nMaxEntries = 12\n[Race]\nPlayerName = Veteran\n"));
                 Assert.Equal("Veteran", MugelloRacePlugin.CfgName.Value);
+                Assert.Equal(12, MugelloRacePlugin.CfgMaxEntries.Value);
                 string cfg = File.ReadAllText(Path.Combine(Host.ConfigDir, MugelloRacePlugin.Guid + ".cfg"));
+                Assert.Contains("\nPlayerName = Veteran", cfg);
                 foreach (string key in new[] { "Enabled", "MaxEntries", "PlayerName", "DebugGates", "OffsetRight", "OffsetForward",
                     "OffsetDown", "CharacterSize", "StartVisible", "DepthTested", "BackgroundOpacity", "BackgroundScaleX",
                     "BackgroundScaleY", "AutoFitBoardPanel", "BoardPanelMargin", "CJKFallback", "CJKFontName", "AlwaysOnTop" })

@@ -119,9 +119,10 @@ namespace Dravirix.MugelloRace
             Log = Logger;
 
             // Runs before any Config.Bind below, so the copied file is the one the new GUID's
-            // config reads; binding first would write defaults under the new name and the copy
-            // would then be skipped.
+            // config holds; binding first would write defaults under the new name and the copy
+            // would then be skipped. The loader read the config before Awake, so it is read again.
             MigrateLegacyConfig();
+            if (File.Exists(Config.ConfigFilePath)) Config.Reload();
 
             try
             {
