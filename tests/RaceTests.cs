@@ -129,6 +129,10 @@ namespace Tests
             Level();
             Level();
             Assert.Single(Resources.FindObjectsOfTypeAll<RaceDirector>());
+            Lap(Level("Monza"), 30f);
+            Assert.Single(Resources.FindObjectsOfTypeAll<RaceDirector>());
+            Assert.Equal(2, File.ReadAllLines(Path.Combine(DataDir, "leaderboard-Monza.txt")).Length);
+            Assert.False(File.Exists(Board));
 
             Boot();
             MugelloRacePlugin.CfgEnabled.Value = false;
@@ -142,7 +146,7 @@ namespace Tests
             Boot(() =>
             {
                 Directory.CreateDirectory(DataDir);
-                File.WriteAllText(Board, "# name\tseconds\tutcTicks\nAlice\t100.000\t1\nBob\tfast\t2\nCarl\t20.0\n\nDan\t200.500\t3\n");
+                File.WriteAllText(Board, "# name\tseconds\tutcTicks\n#1 Alice\t100.000\t1\nBob\tfast\t2\nCarl\t20.0\n\nDan\t200.500\t3\n");
             });
             MugelloRacePlugin.CfgMaxEntries.Value = 2;
             SteamVR_LoadLevel.Begin("Lobby");
@@ -151,7 +155,7 @@ namespace Tests
             string[] lines = File.ReadAllLines(Board);
             Assert.Equal(3, lines.Length);
             Assert.Matches("^Racer\t30\\.[0-9]{3}\t[0-9]+$", lines[1]);
-            Assert.Equal("Alice\t100.000\t1", lines[2]);
+            Assert.Equal("#1 Alice\t100.000\t1", lines[2]);
         }
 
         [Fact]
@@ -220,12 +224,20 @@ namespace Tests
             Assert.Equal(0.0026f, text.characterSize);
             Transform backdrop = board.transform.GetChild(0);
             Assert.Equal(0.55f, backdrop.GetComponent<MeshRenderer>().sharedMaterial.color.a);
+            board.transform.rotation = Quaternion.identity;    // the text's own height, as the board measures it
             Assert.Equal(text.GetComponent<MeshRenderer>().bounds.size.y + 0.004f, backdrop.localScale.y, 4);
             Assert.Same(text.font.material, text.GetComponent<MeshRenderer>().sharedMaterial);
             Assert.Contains("UI sound Boop", Host.Log);
 
+            Vector3 upright = backdrop.localScale;
             button.Click();
             Assert.False(board.Visible);
+
+            // Pitched and rolled, the backdrop keeps the text's own size.
+            head.rotation = Quaternion.Euler(30f, 0f, 90f);
+            button.Click();
+            EngineLoop.Run(0.1f);
+            Assert.Equal(upright, backdrop.localScale);
         }
 
         [Fact]

@@ -218,7 +218,13 @@ namespace Dravirix.MugelloRace
             if (_bg == null || _text == null) return;
             MeshRenderer tr = GetComponent<MeshRenderer>();
             if (tr == null) return;
+            // Measured unrotated: the world bounds of a rolled or pitched board would mix the
+            // text's width into its height and the other way round.
+            Quaternion facing = transform.rotation;
+            transform.rotation = Quaternion.identity;
             Bounds b = tr.bounds;
+            Vector3 localCenter = transform.InverseTransformPoint(b.center);
+            transform.rotation = facing;
             // Empty or not-yet-built text gives zero bounds; skipping keeps the previous plate
             // size.
             if (b.size.y < 0.0001f) return;
@@ -237,7 +243,6 @@ namespace Dravirix.MugelloRace
             const float WIDTH_PAD  = 0.012f;
             const float HEIGHT_PAD = 0.004f;
 
-            Vector3 localCenter = transform.InverseTransformPoint(b.center);
             // bg scale 1 = quad is 1 local unit, so scale == size once at localScale 1.
             _bg.localScale = new Vector3(width * sx + WIDTH_PAD, b.size.y * sy + HEIGHT_PAD, 1f);
             // Just behind the text plane.
@@ -286,7 +291,8 @@ namespace Dravirix.MugelloRace
 
             // New font means new pass materials, rebuilt exactly as in Build().
             Shader sdf = Shader.Find("Dravirix/MugelloText");
-            // Each font change makes a new Material; the previous copy is not destroyed here.
+            // Each font change makes a new Material, so the previous copy is destroyed first.
+            if (_depthMat != null) Destroy(_depthMat);
             _depthMat = (sdf != null && f.material != null) ? new Material(f.material) : null;
             if (_depthMat != null) { _depthMat.shader = sdf; _depthMat.renderQueue = 2450; }
             _overlayMat = f.material;

@@ -57,8 +57,9 @@ namespace Dravirix.MugelloRace
                 for (int i = 0; i < lines.Length; i++)
                 {
                     string l = lines[i];
-                    // The header line starts with '#', so it is skipped along with blank lines.
-                    if (string.IsNullOrEmpty(l) || l[0] == '#') continue;
+                    // The header is the first line and starts with '#', so it is skipped along with
+                    // blank lines; a name may start with '#' too.
+                    if (string.IsNullOrEmpty(l) || (i == 0 && l[0] == '#')) continue;
                     string[] f = l.Split('\t');
                     float s;
                     long t;
@@ -151,6 +152,8 @@ namespace Dravirix.MugelloRace
         {
             // Negative times show as a placeholder; 95.5 seconds gives "01:35.50".
             if (seconds < 0) return "--:--.--";
+            // Rounded to hundredths first, so 59.996 gives "01:00.00" and not "00:60.00".
+            seconds = (float)Math.Round(seconds, 2);
             int m = (int)(seconds / 60f);
             float s = seconds - m * 60f;
             return m.ToString("00") + ":" + s.ToString("00.00", CultureInfo.InvariantCulture);

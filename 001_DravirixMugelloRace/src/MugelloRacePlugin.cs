@@ -219,7 +219,8 @@ namespace Dravirix.MugelloRace
                 if (FindByName(profile.StartGate) != null)
                 {
                     // Only one director at a time: it survives scene loads, so a later scene
-                    // reuses the existing one and its profile rather than starting a second.
+                    // reuses the existing one rather than starting a second, and hands it its
+                    // profile when the track differs.
                     if (UnityEngine.Object.FindObjectOfType<RaceDirector>() == null)
                     {
                         var go = new GameObject("RaceDirector");
@@ -227,6 +228,11 @@ namespace Dravirix.MugelloRace
                         // this is also why the duplicate check above is needed.
                         UnityEngine.Object.DontDestroyOnLoad(go);
                         go.AddComponent<RaceDirector>().Begin(profile);
+                    }
+                    else
+                    {
+                        var running = UnityEngine.Object.FindObjectOfType<RaceDirector>();
+                        if (running.Profile.Id != profile.Id) running.Begin(profile);
                     }
 
                     yield break;

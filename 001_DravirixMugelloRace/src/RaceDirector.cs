@@ -10,13 +10,14 @@ namespace Dravirix.MugelloRace
     /// <summary>
     /// Runs the race: times laps through the profile's gates, keeps the leaderboard, shares laps
     /// through H3MPSync and shows the board on the level's board and the head board. It outlives a
-    /// level load, so a later level reuses it and its profile.
+    /// level load, so a later level reuses it, with that level's profile when the track differs.
     /// </summary>
     public class RaceDirector : MonoBehaviour
     {
         private static RaceDirector _running;
 
         private TrackProfile _profile;
+        public TrackProfile Profile { get { return _profile; } }
         private Leaderboard _board;
         private readonly List<Gate> _gates = new List<Gate>();   // [0] is the start gate
         private int _next;              // index of the checkpoint to cross next; _gates.Count once all are done

@@ -80,7 +80,7 @@ namespace Dravirix
             {
                 int axis = capsule.direction;
                 float along = Component(lossy, axis);
-                float across = (Component(lossy, 0) + Component(lossy, 1) + Component(lossy, 2) - along) * 0.5f;
+                float across = Mathf.Max(Mathf.Abs(Component(lossy, (axis + 1) % 3)), Mathf.Abs(Component(lossy, (axis + 2) % 3)));
                 float diameter = capsule.radius * 2f * across;
                 float height = capsule.height * along;
                 center = capsule.center;
