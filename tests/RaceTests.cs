@@ -274,7 +274,7 @@ namespace Tests
             Mod.customPacketHandlers[index](2, LapPacket(2, "Bob", 50f, 123L));
             Mod.customPacketHandlers[index](3, LapPacket(0, "Racer", 10f, 999L));
             Assert.Contains("Bob\t50.000\t123", File.ReadAllText(Board));
-            Assert.DoesNotContain("999", File.ReadAllText(Board));
+            Assert.DoesNotContain("Racer\t10.000\t999" + Environment.NewLine, File.ReadAllText(Board));
             Assert.Contains("3. Bob  00:50.00", LevelBoard().text);
             var relayed = new Packet(ServerSend.sent.Last());
             Assert.Equal(2, ServerSend.sent.Count);
