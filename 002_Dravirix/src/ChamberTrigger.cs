@@ -664,14 +664,14 @@ namespace Dravirix
                 return (int)axis;
             }
 
-            return adopted ? capsule.direction : 2;
+            return adopted ? capsule.direction : (int)TriggerAxis.Z;
         }
 
         // The box is the trigger's diameter wide on every axis and the trigger's height long along
         // the chosen axis.
         private static Vector3 ResolveBoxSize(Vector3 current, Settings settings)
         {
-            int axis = (int)(settings.Axis == TriggerAxis.Auto ? (TriggerAxis)LongestAxis(current) : settings.Axis);
+            int axis = settings.Axis == TriggerAxis.Auto ? LongestAxis(current) : (int)settings.Axis;
 
             float diameter = settings.Radius * 2f;
             Vector3 size = new Vector3(diameter, diameter, diameter);
@@ -788,16 +788,14 @@ namespace Dravirix
                 return;
             }
 
+            if (cfg.HandFeedAnyRound)
             {
-                if (cfg.HandFeedAnyRound)
-                {
-                    AllowHandFeeding(round);
-                }
+                AllowHandFeeding(round);
+            }
 
-                if (cfg.HeldRoundPassThrough && round.gameObject.GetComponent<HeldRoundPassThrough>() == null)
-                {
-                    round.gameObject.AddComponent<HeldRoundPassThrough>();
-                }
+            if (cfg.HeldRoundPassThrough && round.gameObject.GetComponent<HeldRoundPassThrough>() == null)
+            {
+                round.gameObject.AddComponent<HeldRoundPassThrough>();
             }
         }
 
@@ -1060,15 +1058,15 @@ namespace Dravirix
         {
             if (collider is CapsuleCollider)
             {
-                return 1;
+                return (int)PrimitiveType.Capsule;
             }
             if (collider is SphereCollider)
             {
-                return 0;
+                return (int)PrimitiveType.Sphere;
             }
             if (collider is BoxCollider)
             {
-                return 3;
+                return (int)PrimitiveType.Cube;
             }
             return -1;
         }
