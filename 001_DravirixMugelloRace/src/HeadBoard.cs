@@ -94,7 +94,7 @@ namespace Dravirix.MugelloRace
                 // The font's own material, used when the board is drawn on top.
                 _overlayMat = sharedFont.material;
 
-                // The initial choice ignores DrawOnTop; ApplyDepthTest picks the final material on
+                // The initial choice ignores AlwaysOnTop; ApplyDepthTest picks the final material on
                 // the first config poll.
                 mr.sharedMaterial = _depthMat != null ? _depthMat : _overlayMat;
                 mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -116,7 +116,7 @@ namespace Dravirix.MugelloRace
             MeshFilter mf = bgGo.AddComponent<MeshFilter>();
             mf.sharedMesh = QuadMesh();
 
-            // Plate material for DrawOnTop, built on the text's own shader.
+            // Plate material for AlwaysOnTop, built on the text's own shader.
             Shader overlay = _overlayMat != null ? _overlayMat.shader : null;
             if (overlay != null)
             {
@@ -126,7 +126,7 @@ namespace Dravirix.MugelloRace
                 _bgMatOverlay.renderQueue = 2440;
             }
 
-            // Builtin unlit shader, used only when DrawOnTop is switched off.
+            // Builtin unlit shader, used only when AlwaysOnTop is switched off.
             Shader depth = Shader.Find("Sprites/Default");
             if (depth == null) depth = Shader.Find("UI/Default");
             if (depth != null)
@@ -184,7 +184,7 @@ namespace Dravirix.MugelloRace
         {
             if (_bg == null) return;
             float alpha = (MugelloRacePlugin.CfgBoardBackground != null) ? MugelloRacePlugin.CfgBoardBackground.Value : 0.55f;
-            // With DrawOnTop off, the overlay material stands in only when no builtin unlit shader
+            // With AlwaysOnTop off, the overlay material stands in only when no builtin unlit shader
             // was found.
             Material backdrop = OnTop ? _bgMatOverlay : (_bgMatDepth != null ? _bgMatDepth : _bgMatOverlay);
             if (backdrop == null) return;
@@ -204,7 +204,7 @@ namespace Dravirix.MugelloRace
             backdrop.color = c;
         }
 
-        /// <summary>True when the board is drawn over the scene (DrawOnTop, on when unset).</summary>
+        /// <summary>True when the board is drawn over the scene (AlwaysOnTop, on when unset).</summary>
         private static bool OnTop
         {
             get { return MugelloRacePlugin.CfgBoardOnTop == null || MugelloRacePlugin.CfgBoardOnTop.Value; }
@@ -390,14 +390,14 @@ namespace Dravirix.MugelloRace
         }
 
         /// <summary>
-        /// Pick the text material: the depth-tested pass only when DrawOnTop is off
+        /// Pick the text material: the depth-tested pass only when AlwaysOnTop is off
         /// and DepthTested is on, otherwise the font's own material.
         /// </summary>
         private void ApplyDepthTest()
         {
             MeshRenderer mr = GetComponent<MeshRenderer>();
             if (mr == null) return;
-            // A missing DepthTested key counts as on; DrawOnTop wins over it.
+            // A missing DepthTested key counts as on; AlwaysOnTop wins over it.
             Material want = (!OnTop && (MugelloRacePlugin.CfgBoardDepthTested == null || MugelloRacePlugin.CfgBoardDepthTested.Value))
                 ? (_depthMat != null ? _depthMat : _overlayMat) : _overlayMat;
             if (want != null && mr.sharedMaterial != want)

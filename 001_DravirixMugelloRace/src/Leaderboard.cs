@@ -44,8 +44,6 @@ namespace Dravirix.MugelloRace
             return new string(c);
         }
 
-        public string Path_ { get { return _path; } }
-
         public string FilePath { get { return _path; } }
 
         private void Load()
