@@ -430,14 +430,14 @@ namespace Dravirix
         //  patches
         // ---------------------------------------------------------------
 
-        public static void CopyAndAdjustTrigger(FVRFireArm orig, string weaponID)
+        public static void CopyAndAdjustTrigger(FVRFireArm firearm, string weaponID)
         {
-            if (orig == null)
+            if (firearm == null)
             {
                 LogError("CopyAndAdjustTrigger: FVRFireArm instance is null");
                 return;
             }
-            WellScaler.ProcessRoot(orig.gameObject, "firearm Awake");
+            WellScaler.ProcessRoot(firearm.gameObject, "firearm Awake");
         }
 
         internal static void LogInfo(string message)
